@@ -1,6 +1,7 @@
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
+using HarmonyLib;
 using StolenRealmModAPI;
 using UnityEngine;
 
@@ -52,6 +53,8 @@ namespace RunAwards
             Volume = Config.Bind("Audio", "Volume", 0.7f, new ConfigDescription("Volume of the drumroll and fanfares (on top of the game's sound effects volume).", new AcceptableValueRange<float>(0f, 1f)));
             PreviewKey = Config.Bind("Debug", "PreviewKey", new KeyboardShortcut(KeyCode.A, KeyCode.LeftControl, KeyCode.LeftShift), "Play the show now with the stats so far (made-up numbers if nothing was tracked yet).");
             LogStats = Config.Bind("Debug", "LogStats", false, "Write each run's stat table and the chosen awards to the BepInEx log.");
+            // The patches log through ModLog and read the settings, so they go in after both are set.
+            new Harmony(PluginGuid).PatchAll(typeof(Plugin).Assembly);
 
             var go = new GameObject("RunAwards");
             // One object for the whole session; it survives scene loads, so tracking isn't lost

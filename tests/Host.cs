@@ -3,7 +3,10 @@ using System.IO;
 using System.Text;
 using BepInEx;
 using BepInEx.Bootstrap;
+using Burst2Flame.Observable;
+using ModNet;
 using UnityEngine;
+using UnityHost;
 using Xunit;
 
 // The plug-in and the stand-in game are shared by every test, so they run one at a time.
@@ -26,6 +29,35 @@ namespace RunAwards.Tests
         }
 
         internal static string Log => Captured.ToString();
+
+        // What was logged since a mark taken from Log.Length.
+        internal static string LogSince(int mark) => Log.Substring(mark);
+
+        internal static Character Hero(string name) => new Character { CharacterName = name, Guid = "guid-" + name };
+
+        internal static Character Enemy(string name, float health = 100f, EnemyType type = EnemyType.Normal, int team = 1)
+        {
+            return new Character { CharacterName = name, TeamIndex = team, Health = health, MaxHealth = health, EnemyType = type, IsAI = true };
+        }
+
+        // Lays out the game with this party and starts an adventure, as the game does; a show still
+        // running is stopped and the last ending is left far enough behind for the next to play.
+        internal static Root Start(bool server, bool multiplayer, params Character[] party)
+        {
+            AdventureRewards.CloseAdventureRewards();
+            PlayerLoop.Step(11f);
+            var root = new Root();
+            root.PartyCharacters.AddRange(party);
+            NetworkingManager.Instance = new NetworkingManager
+            {
+                IsServer = server,
+                IsPlayingAsSinglePlayer = !multiplayer,
+                NetworkManager = new Observer<Root> { Root = root },
+            };
+            ModNetApi.IsMultiplayer = multiplayer;
+            QuestManager.ActivateQuest();
+            return root;
+        }
 
         // Keeps what is written to the console, and still writes it.
         private sealed class Tee : TextWriter
