@@ -14,11 +14,32 @@ namespace RunAwards.Tests
             Assert.Contains("Tracking a new adventure (adventure started).", Host.LogSince(mark));
 
             Character.ApplyAction(hero, enemy, null, 30f);
-            Assert.Equal(30f, RunStats.Heroes[hero.Guid][Stat.Damage]);
+            Assert.Equal(30f, Host.Stat(hero, Stat.Damage));
 
             AdventureRewards.OpenAdventureRewards(true);
             PlayerLoop.Run(2f);
-            Assert.True(AwardShow.Instance.Playing);
+            Assert.True(Host.Playing);
+        }
+
+        [Theory]
+        [InlineData(false, 2)]
+        [InlineData(true, 0)]
+        public void QuestDataResetsAClientOnlyWhenAQuestAppears(bool server, int resets)
+        {
+            Character a = Host.Hero("A"), e = Host.Enemy("E");
+            Root root = Host.Start(true, false, a);
+            root.ObservableQuestDataDidSet(null);
+            Character.ApplyAction(a, e, null, 30f);
+            NetworkingManager.Instance.IsServer = server;
+            int mark = Host.Log.Length;
+
+            root.ObservableQuestDataDidSet(new ObservableQuestData());
+            root.ObservableQuestDataDidSet(new ObservableQuestData());
+            Assert.Equal(server ? 30f : 0f, Host.Stat(a, Stat.Damage));
+            root.ObservableQuestDataDidSet(null);
+            root.ObservableQuestDataDidSet(new ObservableQuestData());
+
+            Assert.Equal(resets, System.Text.RegularExpressions.Regex.Matches(Host.LogSince(mark), "seen as a client").Count);
         }
     }
 }

@@ -1,11 +1,19 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Text;
 using BepInEx;
 using BepInEx.Bootstrap;
+using Burst2Flame;
 using Burst2Flame.Observable;
+using HarmonyLib;
 using ModNet;
+using ModsMenu;
+using TMPro;
 using UnityEngine;
+using UnityEngine.Audio;
+using UnityEngine.EventSystems;
 using UnityHost;
 using Xunit;
 
@@ -14,24 +22,49 @@ using Xunit;
 
 namespace RunAwards.Tests
 {
-    // The host's part: installs the plug-ins and loads Run Awards once, as BepInEx does.
+    // The host's part: the game, its plug-ins and Run Awards loaded once, as BepInEx does.
     internal static class Host
     {
         private static readonly StringBuilder Captured = new StringBuilder();
         internal static readonly Plugin Plugin;
+        internal static readonly ActionInfo Potion = new ActionInfo { name = "Potion" };
+        internal static readonly AudioMixerGroup Sfx = new AudioMixerGroup { name = "SFX" };
+        // Whether Run Awards reached ModNet or Mods Menu when it loaded without them installed.
+        internal static readonly bool JoinedWithoutThem;
 
         static Host()
         {
             Console.SetOut(new Tee(Console.Out));
-            foreach (string guid in new[] { "com.stolenrealm.modapi", "com.belretec.modnet", "com.belretec.modsmenu" })
-                Chainloader.PluginInfos[guid] = new PluginInfo();
+            Burst2Flame.Game.Instance = new Burst2Flame.Game();
+            Burst2Flame.Game.Instance.Items.Add(new Item { IsConsumable = true, ConsumableAction = Potion });
+            SoundManager.instance = new SoundManager(Sfx);
+
+            // First the game starts with only the mod API installed, then again with ModNet and Mods Menu.
+            Chainloader.PluginInfos["com.stolenrealm.modapi"] = new PluginInfo();
+            var bare = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
+            ModNetApi.IsMultiplayer = true;
+            JoinedWithoutThem = ModsMenuApi.Open(Plugin.PluginGuid) != null || ModNetApi.Send("runawards", "x|1|x", null);
+            ModNetApi.IsMultiplayer = false;
+            UnityEngine.Object.Destroy(bare.gameObject);
+            UnityEngine.Object.Destroy(RunAwardsObject);
+            new Harmony(Plugin.PluginGuid).UnpatchAll(Plugin.PluginGuid);
+            PlayerLoop.Step();
+
+            Chainloader.PluginInfos["com.belretec.modnet"] = new PluginInfo();
+            Chainloader.PluginInfos["com.belretec.modsmenu"] = new PluginInfo();
             Plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
         }
+
+        // Loads the plug-in before any test runs, whichever comes first.
+        [ModuleInitializer]
+        internal static void Load() { }
 
         internal static string Log => Captured.ToString();
 
         // What was logged since a mark taken from Log.Length.
         internal static string LogSince(int mark) => Log.Substring(mark);
+
+        internal static GameObject RunAwardsObject => Resources.FindObjectsOfTypeAll<GameObject>().Single(g => g.name == "RunAwards");
 
         internal static Character Hero(string name) => new Character { CharacterName = name, Guid = "guid-" + name };
 
@@ -54,10 +87,31 @@ namespace RunAwards.Tests
                 IsPlayingAsSinglePlayer = !multiplayer,
                 NetworkManager = new Observer<Root> { Root = root },
             };
+            MessageWindowManager.instance = null;
             ModNetApi.IsMultiplayer = multiplayer;
             QuestManager.ActivateQuest();
             return root;
         }
+
+        // A hero's tracked number, 0 when nothing was counted for the hero.
+        internal static float Stat(Character c, Stat s) => RunStats.Heroes.TryGetValue(c.Guid, out HeroStats h) ? h[s] : 0f;
+
+        internal static bool Playing => AwardShow.Instance.Playing;
+
+        // The overlay's text of that name ("Header", "AwardTitle", "Value", ...).
+        internal static string Text(string name) => Resources.FindObjectsOfTypeAll<TextMeshProUGUI>().First(t => t.name == name).text;
+
+        internal static string[] SlotNames => Resources.FindObjectsOfTypeAll<TextMeshProUGUI>()
+            .Where(t => t.name == "Name" && t.gameObject.activeInHierarchy).Select(t => t.text).ToArray();
+
+        // Clicks the overlay's object of that name, as the event system does.
+        internal static void Click(string name)
+        {
+            Resources.FindObjectsOfTypeAll<GameObject>().Last(g => g.name == name)
+                .GetComponent<IPointerClickHandler>().OnPointerClick(new PointerEventData());
+        }
+
+        internal static void PressPreviewKey() => PlayerLoop.Press(KeyCode.LeftControl, KeyCode.LeftShift, KeyCode.A);
 
         // Keeps what is written to the console, and still writes it.
         private sealed class Tee : TextWriter

@@ -24,5 +24,34 @@ namespace RunAwards.Tests
             Assert.Equal(KeyCode.A, preview.MainKey);
             Assert.Equal(new[] { KeyCode.LeftControl, KeyCode.LeftShift }, preview.Modifiers);
         }
+
+        [Theory]
+        [InlineData(99, 15)]
+        [InlineData(0, 3)]
+        public void MaxAwardsIsKeptWithinItsRange(int set, int kept)
+        {
+            try
+            {
+                Plugin.MaxAwards.Value = set;
+                Assert.Equal(kept, Plugin.MaxAwards.Value);
+            }
+            finally { Plugin.MaxAwards.Value = 8; }
+        }
+
+        [Fact]
+        public void CarriesItsPartsAndJoinsModNetAndModsMenuOnlyWhenInstalled()
+        {
+            GameObject go = Host.RunAwardsObject;
+            Assert.Equal(HideFlags.HideAndDontSave, go.hideFlags);
+            Assert.NotNull(go.GetComponent<Runner>());
+            Assert.NotNull(go.GetComponent<ShowAudio>());
+            Assert.NotNull(go.GetComponent<AwardShow>());
+
+            Assert.False(Host.JoinedWithoutThem);
+            Assert.NotNull(ModsMenu.ModsMenuApi.Open(Plugin.PluginGuid));
+            ModNet.ModNetApi.IsMultiplayer = true;
+            try { Assert.True(ModNet.ModNetApi.Send("runawards", "x|1|x", null)); }
+            finally { ModNet.ModNetApi.IsMultiplayer = false; }
+        }
     }
 }
