@@ -15,14 +15,10 @@ namespace BepInEx
     {
         public BepInPlugin(string GUID, string Name, string Version)
         {
-            this.GUID = GUID;
             this.Name = Name;
-            this.Version = new Version(Version);
         }
 
-        public string GUID { get; }
         public string Name { get; }
-        public Version Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -30,14 +26,7 @@ namespace BepInEx
     {
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
 
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags)
-        {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
-        }
-
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags) { }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -121,7 +110,6 @@ namespace BepInEx.Configuration
 
         public object DefaultValue { get; }
         public ConfigDescription Description { get; }
-        public abstract object BoxedValue { get; }
     }
 
     public sealed class ConfigEntry<T> : ConfigEntryBase
@@ -139,19 +127,15 @@ namespace BepInEx.Configuration
             get { return _value; }
             set { _value = Description?.AcceptableValues is null ? value : (T)Description.AcceptableValues.Clamp(value); }
         }
-
-        public override object BoxedValue => Value;
     }
 
     public sealed class ConfigDescription
     {
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
         {
-            Description = description;
             AcceptableValues = acceptableValues;
         }
 
-        public string Description { get; }
         public AcceptableValueBase AcceptableValues { get; }
     }
 

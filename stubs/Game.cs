@@ -115,14 +115,13 @@ public class Root
     public bool PlayingRoguelike;
     public List<CharacterQuestStats> QuestStats = new List<CharacterQuestStats>();
     public Dictionary<int, string> ConnectionNameDict = new Dictionary<int, string>();
-    public ObservableQuestData QuestData;
 
     public Color GetPlayerControllerColor(int ownerId, int controllerPlayerId) => PlayerColors[(ownerId + controllerPlayerId) % PlayerColors.Length];
 
     public string ConnectionNameDictFiltered(int ownerId) => ConnectionNameDict[ownerId];
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ObservableQuestDataDidSet(ObservableQuestData val) => QuestData = val;
+    public void ObservableQuestDataDidSet(ObservableQuestData val) { }
 }
 
 public class NetworkingManager

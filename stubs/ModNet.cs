@@ -23,7 +23,7 @@ namespace ModNet
         public static bool IsMultiplayer { get; set; }
 
         // The machine this process plays, named as the sender of what it sends.
-        public static ModNetPeer LocalPeer { get; set; } = new ModNetPeer { Name = "Host" };
+        public static ModNetPeer LocalPeer { get; } = new ModNetPeer { Name = "Host" };
 
         public static void Register(string channel, Action<ModNetMessage> handler)
         {

@@ -75,8 +75,6 @@ namespace UnityEngine
         public override bool Equals(object other) => other is Object o ? this == o : other is null && this == null;
 
         public override int GetHashCode() => RuntimeHelpers.GetHashCode(this);
-
-        public override string ToString() => name;
     }
 
     public static class Resources
@@ -100,7 +98,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get; }
-        public bool activeSelf => _active;
         public bool activeInHierarchy => _active && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
         internal override bool ActiveInScene => activeInHierarchy;
 
@@ -144,8 +141,6 @@ namespace UnityEngine
         public Transform transform => gameObject.transform;
         public override string name { get { return gameObject.name; } set { gameObject.name = value; } }
         internal override bool ActiveInScene => gameObject.activeInHierarchy;
-
-        public T GetComponent<T>() => gameObject.GetComponent<T>();
 
         // Calls a message method such as Awake or Update, of any visibility, declared here or on a base class.
         internal void SendMessage(string message)
@@ -241,7 +236,7 @@ namespace UnityEngine
 
         public Vector3 position => parent is null ? localPosition : parent.TransformPoint(localPosition);
 
-        public Vector3 TransformPoint(Vector3 p) => position + Scale(lossyScale, p);
+        private Vector3 TransformPoint(Vector3 p) => position + Scale(lossyScale, p);
 
         public Vector3 InverseTransformPoint(Vector3 p)
         {
@@ -338,8 +333,6 @@ namespace UnityEngine
         public static Vector2 operator *(Vector2 a, float d) => new Vector2(a.x * d, a.y * d);
         public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
         public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
-
-        public override string ToString() => string.Format("({0:F2}, {1:F2})", x, y);
     }
 
     public struct Vector3
@@ -359,8 +352,6 @@ namespace UnityEngine
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator *(Vector3 a, float d) => new Vector3(a.x * d, a.y * d, a.z * d);
-
-        public override string ToString() => string.Format("({0:F2}, {1:F2}, {2:F2})", x, y, z);
     }
 
     public struct Vector4
@@ -408,8 +399,6 @@ namespace UnityEngine
             t = Mathf.Clamp01(t);
             return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
         }
-
-        public override string ToString() => string.Format("RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
     }
 
     public struct Color32
@@ -475,12 +464,11 @@ namespace UnityEngine
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
         public Vector4 border { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border)
         {
-            return new Sprite { texture = texture, rect = rect, border = border };
+            return new Sprite { texture = texture, border = border };
         }
     }
 
@@ -489,11 +477,10 @@ namespace UnityEngine
         private float[] _data;
 
         public int samples => _data.Length;
-        public int frequency { get; private set; }
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
-            return new AudioClip { name = name, frequency = frequency, _data = new float[lengthSamples * channels] };
+            return new AudioClip { name = name, _data = new float[lengthSamples * channels] };
         }
 
         public bool SetData(float[] data, int offsetSamples)
