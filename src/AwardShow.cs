@@ -302,10 +302,10 @@ namespace RunAwards
                 Crown(s, Gold, 1.35f, star: true);
             }
             Burst(winner.Rt, 80);
-            // These zero-length tweens act as timers. Each fires one extra burst, 0.45 s and 0.9 s
-            // later in show time.
-            Animate(0.01f, _ => Burst(winner.Rt, 60), 0.45f);
-            Animate(0.01f, _ => Burst(winner.Rt, 60), 0.9f);
+            // These zero-length tweens act as timers. Each fires one extra burst, on its final
+            // Apply, 0.45 s and 0.9 s later in show time.
+            Animate(0.01f, k => { if (k >= 1f) Burst(winner.Rt, 60); }, 0.45f);
+            Animate(0.01f, k => { if (k >= 1f) Burst(winner.Rt, 60); }, 0.9f);
             yield return Wait(1.5f, skippable: false);
         }
 
