@@ -163,6 +163,8 @@ namespace RunAwards
                     _receivedAt = Time.unscaledTime;
                     Plugin.ModLog.LogInfo(string.Format("Got the final stats from {0}: {1}/{2} heroes.",
                         sender ?? "the host", Incoming.Count, prevCount));
+                    // A later send under the same id starts from an empty list.
+                    Incoming.Clear();
                     break;
             }
         }
