@@ -79,7 +79,7 @@ namespace RunAwards
                 // Invariant culture keeps the decimal point a dot, so the receiver's invariant
                 // parse reads it on any locale; "0.#" keeps at most one decimal, so 12.34 goes out
                 // as 12.3.
-                string values = string.Join(",", h.V.Select(v => v.ToString("0.#", CultureInfo.InvariantCulture)));
+                string values = string.Join(",", h.Values.Select(v => v.ToString("0.#", CultureInfo.InvariantCulture)));
                 if (Send(string.Format("hero|{0}|{1}|{2}", id, h.Key, values))) sent++;
             }
             // Sent last: the receiver only builds a snapshot on "done", from the hero lines
@@ -144,7 +144,7 @@ namespace RunAwards
                     for (int i = 0; i < parts.Length && i < HeroStats.Count; i++)
                     {
                         // A value that fails to parse is left as 0.
-                        float.TryParse(parts[i], NumberStyles.Float, CultureInfo.InvariantCulture, out h.V[i]);
+                        float.TryParse(parts[i], NumberStyles.Float, CultureInfo.InvariantCulture, out h.Values[i]);
                     }
                     Incoming.Add(h);
                     break;

@@ -7,13 +7,13 @@ namespace RunAwards
     {
         /// <summary>
         /// One slot per Stat value; assumes Stat values run from 0 upward without gaps, since they
-        /// index V.
+        /// index Values.
         /// </summary>
         internal static readonly int Count = Enum.GetValues(typeof(Stat)).Length;
 
         internal readonly string Key;
         internal string Name;
-        internal readonly float[] V = new float[Count];
+        internal readonly float[] Values = new float[Count];
 
         internal HeroStats(string key, string name)
         {
@@ -23,8 +23,8 @@ namespace RunAwards
 
         internal float this[Stat s]
         {
-            get { return V[(int)s]; }
-            set { V[(int)s] = value; }
+            get { return Values[(int)s]; }
+            set { Values[(int)s] = value; }
         }
 
         /// <summary>
@@ -33,7 +33,7 @@ namespace RunAwards
         internal HeroStats Copy()
         {
             var copy = new HeroStats(Key, Name);
-            Array.Copy(V, copy.V, Count);
+            Array.Copy(Values, copy.Values, Count);
             return copy;
         }
     }

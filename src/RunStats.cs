@@ -170,7 +170,7 @@ namespace RunAwards
         internal static bool IsEmpty(Snapshot s)
         {
             // True for no heroes at all as well.
-            return s.Heroes.All(h => h.V.All(v => v == 0f));
+            return s.Heroes.All(h => h.Values.All(v => v == 0f));
         }
 
         internal static void Log(Snapshot s, string title)

@@ -63,8 +63,8 @@ namespace RunAwards.Tests
 
                 Snapshot got = AwardSync.Received(60f);
                 Assert.Equal(new[] { "k1", "k2" }, got.Heroes.Select(h => h.Key));
-                Assert.Equal(new[] { 12.5f, 3f, 0f }, got.Heroes[0].V.Take(3));
-                Assert.All(got.Heroes[1].V, v => Assert.Equal(1f, v));
+                Assert.Equal(new[] { 12.5f, 3f, 0f }, got.Heroes[0].Values.Take(3));
+                Assert.All(got.Heroes[1].Values, v => Assert.Equal(1f, v));
                 Assert.True(got.Roguelike);
                 Assert.Equal(5, got.Known);
                 Assert.Equal(32, got.Seed);
