@@ -104,14 +104,14 @@ namespace RunAwards
             }
 
             // At least one award is always attempted, even if the setting is zero or negative.
-            int split = Math.Max(1, Plugin.MaxAwards.Value);
+            int maxAwards = Math.Max(1, Plugin.MaxAwards.Value);
             var chosen = new List<AwardResult>();
 
             // First pass: each hero not already a winner gets one award they won, preferring
             // non-roast ones, so awards spread across the party before any hero gets a second.
             foreach (var h in heroes)
             {
-                if (chosen.Count >= split) break;
+                if (chosen.Count >= maxAwards) break;
                 if (chosen.Any(c => c.Winners.Contains(h))) continue;
 
                 var pool = evaluated.Where(r => !chosen.Contains(r) && r.Winners.Contains(h)).ToList();
@@ -121,13 +121,10 @@ namespace RunAwards
             }
 
             // Second pass fills any remaining slots from all evaluated awards; stops early when
-            // the pool runs out, so fewer than split awards can come back.
-            while (chosen.Count < split)
+            // the pool runs out, so fewer than maxAwards awards can come back.
+            while (chosen.Count < maxAwards)
             {
-                // Copied into a local so the lambda below captures a stable reference while chosen
-                // grows.
-                var taken = chosen;
-                var pick = Draw(evaluated.Where(r => !taken.Contains(r)).ToList(), rng);
+                var pick = Draw(evaluated.Where(r => !chosen.Contains(r)).ToList(), rng);
                 if (pick == null) break;
                 chosen.Add(pick);
             }
@@ -145,7 +142,7 @@ namespace RunAwards
         static AwardResult Draw(List<AwardResult> from, Random rng)
         {
             if (from.Count == 0) return null;
-            var total = (double)from.Sum(r => r.Def.Weight);
+            var total = from.Sum(r => r.Def.Weight);
             var roll = rng.NextDouble() * total;
             foreach (var r in from)
             {
