@@ -151,10 +151,10 @@ namespace RunAwards
 
                 case "done":
                     if (p.Length < 5) break;
-                    int prevCount;
+                    int sentCount;
                     // The count the host says it sent; only logged, so a shortfall shows as e.g.
                     // "3/4 heroes".
-                    int.TryParse(p[2], out prevCount);
+                    int.TryParse(p[2], out sentCount);
                     int known;
                     int.TryParse(p[4], out known);
                     _received = new Snapshot { Known = known, Roguelike = p[3] == "1", Source = "host", Seed = id };
@@ -162,7 +162,7 @@ namespace RunAwards
                     _received.Heroes.AddRange(Incoming);
                     _receivedAt = Time.unscaledTime;
                     Plugin.ModLog.LogInfo(string.Format("Got the final stats from {0}: {1}/{2} heroes.",
-                        sender ?? "the host", Incoming.Count, prevCount));
+                        sender ?? "the host", Incoming.Count, sentCount));
                     // A later send under the same id starts from an empty list.
                     Incoming.Clear();
                     break;
