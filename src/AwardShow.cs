@@ -407,8 +407,7 @@ namespace RunAwards
             if (!star) return;
             s.Star.color = color;
             s.Star.gameObject.SetActive(true);
-            // The extra multiplication by 1 leaves the value unchanged.
-            Animate(0.5f, k => s.Star.rectTransform.localScale = Vector3.one * (BackOut(k) * 1f));
+            Animate(0.5f, k => s.Star.rectTransform.localScale = Vector3.one * BackOut(k));
             AddRowStar(s);
         }
 
@@ -876,8 +875,7 @@ namespace RunAwards
 
         static Color Hex(string rgb)
         {
-            var c = Color.white;
-            ColorUtility.TryParseHtmlString("#" + rgb, out c);
+            ColorUtility.TryParseHtmlString("#" + rgb, out var c);
             return c;
         }
 

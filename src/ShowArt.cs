@@ -39,13 +39,12 @@ namespace RunAwards
         private static Texture2D NewTexture(int w, int h)
         {
             // No mipmaps: these are drawn at roughly their own size in the UI.
-            var t = new Texture2D(w, h, TextureFormat.RGBA32, false)
+            return new Texture2D(w, h, TextureFormat.RGBA32, false)
             {
                 wrapMode = TextureWrapMode.Clamp,
                 filterMode = FilterMode.Bilinear,
                 hideFlags = HideFlags.HideAndDontSave,
             };
-            return t;
         }
 
         /// <summary>
