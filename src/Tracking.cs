@@ -89,10 +89,9 @@ namespace RunAwards
 
                     // Health before the hit comes from ApplyAction's prefix when there is
                     // one; it is lowered here so later hits in the same action see it.
-                    float hpBefore;
                     // Without a prefix value, health before is reconstructed from health now plus
                     // the amount, which assumes the hit was already applied.
-                    hpBefore = HealthBefore.TryGetValue(c, out var prev) ? prev : c.Health + amount;
+                    float hpBefore = HealthBefore.TryGetValue(c, out var prev) ? prev : c.Health + amount;
                     // Clamped at zero so a later hit in the same action never sees negative
                     // health.
                     HealthBefore[c] = Math.Max(0, hpBefore - amount);
@@ -380,7 +379,6 @@ namespace RunAwards
     internal static class OverheadMessagePatch
     {
         private static void Prefix(string message)
-
         {
             try { Tracker.OnOverheadText(message); }
             catch (Exception e) { Tracker.Fail("ShowOverheadMessage", e); }
@@ -391,7 +389,7 @@ namespace RunAwards
     [HarmonyPatch]
     internal static class PerformActionPatch
     {
-        private static System.Collections.Generic.IEnumerable<System.Reflection.MethodBase> TargetMethods() =>
+        private static IEnumerable<System.Reflection.MethodBase> TargetMethods() =>
             AccessTools.GetDeclaredMethods(typeof(Character)).Where(m => m.Name == nameof(Character.PerformAction));
 
         private static void Prefix(Character __instance, Burst2Flame.ActionInfo actionInfo, int multipleHitIndex)
