@@ -2,7 +2,6 @@ using HarmonyLib;
 
 namespace RunAwards;
 
-
 [HarmonyPatch(typeof(QuestManager), nameof(QuestManager.ActivateQuest))]
 internal static class ActivateQuestPatch
 {

@@ -1,10 +1,4 @@
-using BepInEx;
-using HarmonyLib;
-using UnityEngine;
-using UnityEngine.UI;
-
 namespace RunAwards;
-
 
 /// <summary>
 /// Award categories shown on the rewards screen.
