@@ -14,7 +14,7 @@ namespace RunAwards
 
         internal static void Register()
         {
-            ModsMenu.ModsMenuApi.AddSection("com.belretec.runawards", Build);
+            ModsMenu.ModsMenuApi.AddSection(Plugin.PluginGuid, Build);
         }
 
         private static void Build(ModsMenu.SectionBuilder b)
